@@ -62,7 +62,7 @@ namespace PhotoUploader.Controllers
                     {
                         // The file is first written to the temp folder under the numbered name and
                         // then moved into place.
-                        using (FileStream outStream = new FileStream(tempFilePath, FileMode.OpenOrCreate))
+                        using (FileStream outStream = new FileStream(tempFilePath, FileMode.Create))
                         {
                             await inStream.CopyToAsync(outStream);
                         }
