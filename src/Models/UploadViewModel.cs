@@ -57,8 +57,7 @@ namespace PhotoUploader.Models
         public static void Start(int id)
         {
             Id = id;
-            System.Guid guid = System.Guid.NewGuid();
-            Key = guid.ToString();
+            Key = System.Guid.NewGuid().ToString();
             // Both counters restart at zero, so folder numbering begins again from "0" in the new
             // session.
             lock (counterLock)
