@@ -98,8 +98,7 @@ namespace PhotoUploader.Controllers
 
                     // The upload count is incremented only after the move succeeds, and the new
                     // running total is returned to the client.
-                    int fileNum = UploadViewModel.IncrementUploadedFileNum();
-                    return Ok(fileNum);
+                    return Ok(UploadViewModel.IncrementUploadedFileNum());
                 }
                 else
                 {
