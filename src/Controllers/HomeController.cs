@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using PhotoUploader.Models;
 using System.Diagnostics;
@@ -36,7 +37,7 @@ namespace PhotoUploader.Controllers
         {
             // A 200 status here means the error page was requested directly, so the not-found page
             // is shown instead.
-            if(Response.StatusCode == 200)
+            if(Response.StatusCode == StatusCodes.Status200OK)
             {
                 return View("NotFound");
             }
